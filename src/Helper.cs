@@ -102,9 +102,9 @@ namespace BriraTia {
                 return (int) NM;
             }
 
-            // Truncates toward zero, so a round trip can come out one pixel low: 11.7 nm / 1.171
-            // is 9.99, which gives 9.
-            return (int) (NM / divisor);
+            // Rounds to the nearest pixel, so a round trip gives the pixel count back: 11.7 nm /
+            // 1.171 is 9.99, which gives 10.
+            return (int) Math.Round(NM / divisor);
         }
         /// <summary>
         /// Multiplies by 1000 and truncates, then maps the seven listed values to indices 0–6, so

@@ -15,6 +15,16 @@ namespace BriraTia {
         /// that same thread.
         /// </summary>
         internal static Mutex mut = new Mutex();
+
+        /// <summary>
+        /// IsConnectionChecking starts true, so the connection check runs from the first use of
+        /// the SDK.
+        /// </summary>
+        static SDK() {
+            if (_IsConnectionChecking == true) {
+                Device.StartUsbConnectionCheck();
+            }
+        }
         #endregion
 
         #region Return Code Defined

@@ -6,7 +6,6 @@ using System.Text;
 using CsvHelper;
 using CsvHelper.Configuration;
 using static BriraTia.ScanConfig;
-using static BriraTia.Config;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -23,7 +22,7 @@ namespace BriraTia
         public enum SCAN_REF_TYPE { SCAN_REF_BUILT_IN, SCAN_REF_PREV, SCAN_REF_NEW };
         private static readonly log4net.ILog logFile = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
-        private const string DLL_FILE_NAME = "torvoria";
+        private const string DLL_FILE_NAME = "isccpp";
 
         public static uint ScanDataVersion
         {
@@ -2202,11 +2201,9 @@ namespace BriraTia
                             }
                             else if (cell.Contains("Number of Measurement points"))
                             {
-                                // The measurement point count is stored in the reference
-                                // configuration, not the scan configuration.
                                 int value;
                                 if (int.TryParse(row[col + 1], out value))
-                                    report.RefScanConfig.Sections[0].DigResolution = value;
+                                    report.ScanConfig.Sections[0].DigResolution = value;
                             }
                             else if (cell.Contains("Num Repeats"))
                             {
@@ -2220,7 +2217,7 @@ namespace BriraTia
                                 if (int.TryParse(row[col + 1], out value))
                                     report.ScanConfig.PGA = value;
                             }
-                            else if (wavelengthCol == -1 && absorbanceCol == -1 && reflectanceCol == -1 && sampleCol == -1 && referenceCol == -1)
+                            else if (columnsUnknown)
                             {
                                 if (cell.Contains("Wavelength") && wavelengthCol == -1)
                                     wavelengthCol = col;

@@ -382,8 +382,8 @@ namespace BriraTia
       defaultCfg0.section = new SlewScanSection[SLEW_SCAN_MAX_SECTIONS];
       SlewScanConfig defaultCfg1 = new SlewScanConfig();
       defaultCfg1.section = new SlewScanSection[SLEW_SCAN_MAX_SECTIONS];
-      // Only defaultCfg1 gets the serial number and index. defaultCfg0 keeps a null serial number
-      // and index 0.
+      // Both configs carry the device's serial number; the index stays 0.
+      defaultCfg0.head.ScanConfig_serial_number = Device.DevInfo.SerialNumber;
       defaultCfg1.head.ScanConfig_serial_number = Device.DevInfo.SerialNumber;
       defaultCfg1.head.scanConfigIndex = 0;
 

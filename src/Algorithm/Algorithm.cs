@@ -270,7 +270,6 @@ namespace BriraTia.Algorithm
                 double[,] d = Matrices.Product(Matrices.Multiply(Matrices.Transpose(D), Math.Pow(10, lambda)), D);
                 for (int spectra_i = 0; spectra_i < rowCount; spectra_i++)
                 {
-                    double[,] A = Matrices.Add(I, d);
                     double[] w = new double[colCount];
 
                     for (int initw_j = 0; initw_j < colCount; initw_j++)
@@ -280,19 +279,23 @@ namespace BriraTia.Algorithm
                     double[] y = src[spectra_i];
                     double[] B = new double[colCount];
 
-                    for (int ywtoB_j = 0; ywtoB_j < B.GetLength(0); ywtoB_j++)
-                    {
-                        B[ywtoB_j] = w[ywtoB_j] * y[ywtoB_j];
-                    }
-
                     double[] z_j = new double[colCount];
 
                     // At most maxit passes are made, and z_j keeps the last solution.
                     for (int loop = 0; loop < maxit; loop++)
                     {
+                        // Each pass solves (diag(w) + D'D)·z = w·y with the current weights. A is
+                        // built afresh because Matrices.Inverse writes into its argument.
+                        double[,] W = new double[colCount, colCount];
+                        for (int ywtoB_j = 0; ywtoB_j < B.GetLength(0); ywtoB_j++)
+                        {
+                            W[ywtoB_j, ywtoB_j] = w[ywtoB_j];
+                            B[ywtoB_j] = w[ywtoB_j] * y[ywtoB_j];
+                        }
+                        double[,] A = Matrices.Add(W, d);
                         z_j = Solve(A, B, ref errMsg);
 
-                        double[] pre_w = w;
+                        double[] pre_w = (double[])w.Clone();
 
                         for (int wj= 0; wj< colCount; wj++)
                         {
@@ -497,6 +500,7 @@ namespace BriraTia.Algorithm
                 }
                 else if (x0 > x[x.Length - 1])
                 {
+                    f = x0 - x[x.Length - 1];
                     s1 = d[d.Length - 1];
                     destY[i] = srcY[srcY.Length - 1] + f * (b[b.Length - 1] + f * (c[c.Length - 1] + f * s1));
                     continue;
@@ -632,6 +636,7 @@ namespace BriraTia.Algorithm
                     }
                     else if (x0 > xx[xx.Length - 1])
                     {
+                        f = x0 - xx[xx.Length - 1];
                         s1 = d[d.Length - 1];
                         dblDestX[i] = dblSrcY[dblSrcY.Length - 1] + f * (b[b.Length - 1] + f * (c[c.Length - 1] + f * s1));
                         continue;
@@ -1117,12 +1122,15 @@ namespace BriraTia.Algorithm
                 ss[i] = f[derivative, i];
             }
 
-            // The x^2 coefficient is half the second derivative, so second-order output is
-            // multiplied by 2. Other orders use the coefficient as it stands.
-            if (derivative == 2)
+            // The x^k coefficient is the k-th derivative over k!, so output from the second
+            // derivative on is multiplied by k! (2, 6, 24).
+            int factorial = 1;
+            for (int k = 2; k <= derivative; k++)
+                factorial *= k;
+            if (derivative >= 2)
             {
                 #region 卷积2
-                if (!(Convolution(srcY, ss, ref destY, 2, ref errMsg)))
+                if (!(Convolution(srcY, ss, ref destY, factorial, ref errMsg)))
                 {
                     return false;
                 }
@@ -1231,7 +1239,7 @@ namespace BriraTia.Algorithm
         {
             if (n == 1)
             {
-                d[0, 0] = 1;
+                d[0, 0] = 1 / a[0, 0];
                 return;
             }
 
@@ -1297,7 +1305,7 @@ namespace BriraTia.Algorithm
                 // The expansion runs along the first row, with b being a without row 0 and column
                 // j.
                 minor(b, a, j, n);
-                d = (float)(d + a[0, j] * Math.Pow(-1, j) * det(b, n - 1));
+                d = d + a[0, j] * Math.Pow(-1, j) * det(b, n - 1);
             }
 
             return d;
