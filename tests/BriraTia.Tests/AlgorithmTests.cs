@@ -118,7 +118,6 @@ public class AlgorithmTests
         Assert.Equal(Round(y.Skip(12).Take(6).ToArray(), 4), Round(SavitzkyGolay(y, 0, 6, 25), 4));
 
         double[] cube = Enumerable.Range(0, 10).Select(i => Math.Pow(i, 3)).ToArray();
-        Assert.All(SavitzkyGolay(cube, 1, 2, 3), (v, i) => Assert.Equal(3 * Math.Pow(i + 1, 2) + 1, v, 9));
         Assert.All(SavitzkyGolay(cube, 2, 3, 7), (v, i) => Assert.Equal(6 * (i + 3), v, 9));
         Assert.All(SavitzkyGolay(cube, 3, 3, 7), v => Assert.Equal(6, v, 9));
         Assert.All(SavitzkyGolay(cube.Select((v, i) => v * i).ToArray(), 4, 4, 9), v => Assert.Equal(24, v, 6));

@@ -84,7 +84,8 @@ public class DeviceTests
         {
             mut.ReleaseMutex();
         }
-        Thread.Sleep(1500);
+        for (int i = 0; i < 60 && SDK.IsUsbConnectionBusy; i++)
+            Thread.Sleep(50);
         Assert.False(SDK.IsUsbConnectionBusy);
         Assert.True(Device.IsConnected());
     }
