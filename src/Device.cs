@@ -51,6 +51,8 @@ namespace BriraTia
         private static extern int API_Device_GetCalibStruct(ref CalibCoeffs coeffs);
         [DllImport(DLL_FILE_NAME, EntryPoint = "DLPSDK_API_Device_ReadErrorStatusAndCode", CallingConvention = CallingConvention.Cdecl)]
         private static extern int API_Device_ReadErrorStatusAndCode(ref uint status, ref uint code);
+        [DllImport(DLL_FILE_NAME, EntryPoint = "DLPSDK_API_Device_GetButtonScanStatus", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int API_Device_GetButtonScanStatus();
 
         /// <summary>
         /// Fields, not properties: Scan fills them by ref from a scan or a file read.
@@ -164,6 +166,19 @@ namespace BriraTia
                         connectedModelIdentifier = "";
                         logFile.Error("Device connection lost");
                         SDK.SendDeviceDisconnectedEventWithError = true;
+                    }
+                    else
+                    {
+                        // A scan started from the device's own button; reading the status clears it.
+                        SDK.mut.WaitOne();
+                        int Status = API_Device_GetButtonScanStatus();
+                        SDK.mut.ReleaseMutex();
+                        if (Status == 1)
+                        {
+                            DBG.WriteLine("Button Scan Status = {0}", Status);
+                            logFile.InfoFormat("Button Scan Status = {0}", Status);
+                            SDK.SendButtonScan = true;
+                        }
                     }
                 }
                 else if (isFirstCheck || SDK.AutoSearch)

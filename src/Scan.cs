@@ -493,6 +493,7 @@ namespace BriraTia
                                         selectedDataset = selectionForm.SelectedIndex;
                                 }
 
+                                if (datasetCount > 0)
                                 for (int col = datasetStart[selectedDataset]; col < datasetEnd[selectedDataset]; col++)
                                 {
                                     // Order matters: 'Refl' is tested before 'Ref', since

@@ -91,10 +91,14 @@ static int pga_auto = 1, pga_gain = 1;
 static Spectrum local_ref;
 static int has_local_ref = 0;
 static Result result;
+static int button_scan = 0;
 
 /* ---------- stand-in controls ---------- */
 void StandIn_SetAttached(int a) { attached = a; if (!a) dev_open = 0; }
 void StandIn_SetDeviceInfo(const DeviceInfo *d) { dev = *d; }
+int DLPSDK_API_Scan_PerformScan(int ref_sel);
+/* The device's scan button: the scan it starts uses the current config and the built-in reference. */
+int StandIn_PressButton(void) { int r = DLPSDK_API_Scan_PerformScan(0); button_scan = 1; return r; }
 
 /* ---------- helpers ---------- */
 static int valid_gain(int g) { return g == 1 || g == 2 || g == 4 || g == 8 || g == 16 || g == 32 || g == 64; }
@@ -210,6 +214,7 @@ int DLPSDK_API_Device_Open(void) { if (!attached) return -1; dev_open = 1; retur
 int DLPSDK_API_Device_IsConnected(void) { return attached && dev_open ? 1 : 0; }
 int DLPSDK_API_Device_GetDeviceInfo(DeviceInfo *d) { if (!attached) return -1; *d = dev; return 0; }
 int DLPSDK_API_Device_GetCalibStruct(CalibCoeffs *c) { if (!attached) return -1; *c = cal; return 0; }
+int DLPSDK_API_Device_GetButtonScanStatus(void) { int s = button_scan; button_scan = 0; return s; }
 int DLPSDK_API_Device_ReadErrorStatusAndCode(uint32_t *status, uint32_t *code)
 {
     *status = err_status;

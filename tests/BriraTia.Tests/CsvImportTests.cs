@@ -60,4 +60,19 @@ public class CsvImportTests
         Assert.Equal(2, cfg.section[1].exposure_time);
         Assert.Equal(120, cfg.section[1].num_patterns);
     }
+
+    [Fact]
+    public void Job09_NoKnownColumn_ReadFails()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+        File.WriteAllLines(path, new[] { "***Scan Data***", "Lambda,Signal,Dark", "900,1,2", "901,1,2" });
+        try
+        {
+            Assert.False(Scan.GetScanResult(true, true, path));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
 }

@@ -207,6 +207,22 @@ public class DeviceTests
     }
 
     [Fact]
+    public void Job05_ButtonScan_RaisesOnButtonScanWithItsResult()
+    {
+        Assert.Equal(SDK.RETURN_PASS, ScanConfig.SetScanConfig(WithPatterns(ScanConfig.GetDefaultConfig()[0], 200)));
+        Scan.ClearData();
+        fx.Clear();
+        Thread.Sleep(2500);
+        Assert.DoesNotContain("Button", fx.Raised);
+
+        Assert.Equal(SDK.RETURN_PASS, SdkFixture.StandIn_PressButton());
+        Assert.True(fx.WaitFor("Button", 3000));
+        Assert.True(Scan.GetScanResult(false));
+        Assert.Equal(200, Scan.ScanDataLen);
+        Assert.Equal(200, Scan.Absorbance.Count);
+    }
+
+    [Fact]
     public void Job05_Scan_GivesTheWholeResult()
     {
         Assert.Equal(SDK.RETURN_PASS, ScanConfig.SetScanConfig(ScanConfig.GetDefaultConfig()[0]));

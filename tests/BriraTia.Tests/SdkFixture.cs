@@ -19,6 +19,7 @@ public class SdkFixture
 
     [DllImport("isccpp")] public static extern void StandIn_SetAttached(int attached);
     [DllImport("isccpp")] public static extern void StandIn_SetDeviceInfo(ref Device.DeviceInfo info);
+    [DllImport("isccpp")] public static extern int StandIn_PressButton();
 
     public SdkFixture()
     {
