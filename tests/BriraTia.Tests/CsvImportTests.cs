@@ -10,11 +10,27 @@ using Xunit;
 [Collection("SDK")]
 public class CsvImportTests
 {
+    /// <summary>
+    /// Writes the lines to a temporary CSV file and reads it as a scan file.
+    /// </summary>
+    internal static bool ReadCsv(params string[] lines)
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+        File.WriteAllLines(path, lines);
+        try
+        {
+            return Scan.GetScanResult(true, true, path);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
     [Fact]
     public void Job09_ScanDataAndConfigBlocks()
     {
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
-        File.WriteAllLines(path, new[] {
+        Assert.True(ReadCsv(
             "***Scan Config Information***,,,,,,",
             "Scan Config Name:,Column 13",
             "Scan Config Type:,Slew",
@@ -32,15 +48,7 @@ public class CsvImportTests
             "900,0.2,1000,630",
             "1000,0.25,2000,1125",
             "Total,,,",
-            "1100,0.3,2100,1050" });
-        try
-        {
-            Assert.True(Scan.GetScanResult(true, true, path));
-        }
-        finally
-        {
-            File.Delete(path);
-        }
+            "1100,0.3,2100,1050"));
         Assert.Equal(new[] { 900.0, 1000 }, Scan.WaveLength);
         Assert.Equal(new[] { 0.2, 0.25 }, Scan.Absorbance);
         Assert.Equal(Math.Pow(10, -0.25), Scan.Reflectance[1], 12);
@@ -64,15 +72,6 @@ public class CsvImportTests
     [Fact]
     public void Job09_NoKnownColumn_ReadFails()
     {
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
-        File.WriteAllLines(path, new[] { "***Scan Data***", "Lambda,Signal,Dark", "900,1,2", "901,1,2" });
-        try
-        {
-            Assert.False(Scan.GetScanResult(true, true, path));
-        }
-        finally
-        {
-            File.Delete(path);
-        }
+        Assert.False(ReadCsv("***Scan Data***", "Lambda,Signal,Dark", "900,1,2", "901,1,2"));
     }
 }

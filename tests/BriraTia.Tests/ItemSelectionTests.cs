@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using BriraTia;
@@ -74,26 +73,17 @@ public class ItemSelectionTests
     [Fact]
     public void Job09_SideBySideDatasets_AskWhichToRead()
     {
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
-        File.WriteAllLines(path, new[] {
-            "***Scan Data***",
-            "Wavelength (nm),Absorbance (AU),,Wavelength (nm),Reflectance (unitless),Sample Signal (unitless)",
-            "900,0.2,,950,0.5,400",
-            "1000,0.25,,1050,0.1,80" });
         List<string> offered = null;
         WhenShown<ItemSelectionForm>(f =>
         {
             offered = ((ListBox)f.Controls["itemlistBox"]).Items.Cast<string>().ToList();
             Pick(f, 1);
         });
-        try
-        {
-            Assert.True(Scan.GetScanResult(true, true, path));
-        }
-        finally
-        {
-            File.Delete(path);
-        }
+        Assert.True(CsvImportTests.ReadCsv(
+            "***Scan Data***",
+            "Wavelength (nm),Absorbance (AU),,Wavelength (nm),Reflectance (unitless),Sample Signal (unitless)",
+            "900,0.2,,950,0.5,400",
+            "1000,0.25,,1050,0.1,80"));
         Assert.Equal(new[] { "1. Wavelength (nm), Absorbance (AU)", "2. Wavelength (nm), Reflectance (unitless), Sample Signal (unitless)" }, offered);
         Assert.Equal(new[] { 950.0, 1050 }, Scan.WaveLength);
         Assert.Equal(new[] { 0.5, 0.1 }, Scan.Reflectance);
