@@ -127,76 +127,76 @@ namespace BriraTia {
         #region Invoke Available Notify Event
         /// <summary>
         /// The Send* members are write-only triggers. Assigning one fires the matching event, but
-        /// only while IsEnableNotify is true. For the parameterless events the assigned value is
-        /// ignored.
+        /// only while IsEnableNotify is true and a handler is subscribed. For the parameterless
+        /// events the assigned value is ignored.
         /// </summary>
         internal static string SendBeginConnectingDevice {
             set {
                 if (IsEnableNotify == true) {
-                    OnBeginConnectingDevice.Invoke(value);
+                    OnBeginConnectingDevice?.Invoke(value);
                 }
             }
         }
         internal static string SendDeviceConnected {
             set {
                 if (IsEnableNotify == true) {
-                    OnDeviceConnected.Invoke(value);
+                    OnDeviceConnected?.Invoke(value);
                 }
             }
         }
         internal static bool SendDeviceDisconnectedEventWithError {
             set {
                 if (IsEnableNotify == true) {
-                    OnDeviceConnectionLost.Invoke(value);
+                    OnDeviceConnectionLost?.Invoke(value);
                 }
             }
         }
         internal static bool SendDeviceFound {
             set {
                 if (IsEnableNotify == true) {
-                    OnDeviceFound.Invoke();
+                    OnDeviceFound?.Invoke();
                 }
             }
         }
         internal static string SendDeviceError {
             set {
                 if (IsEnableNotify == true) {
-                    OnDeviceError.Invoke(value);
+                    OnDeviceError?.Invoke(value);
                 }
             }
         }
         internal static bool SendErrorStatusFound {
             set {
                 if (IsEnableNotify == true) {
-                    OnErrorStatusFound.Invoke();
+                    OnErrorStatusFound?.Invoke();
                 }
             }
         }
         internal static bool SendBeginScan {
             set {
                 if (IsEnableNotify == true) {
-                    OnBeginScan.Invoke();
+                    OnBeginScan?.Invoke();
                 }
             }
         }
         internal static bool SendScanCompleted {
             set {
                 if (IsEnableNotify == true) {
-                    OnScanCompleted.Invoke();
+                    OnScanCompleted?.Invoke();
                 }
             }
         }
         internal static bool SendUSBConnectionBusy {
             set {
                 if (IsEnableNotify == true) {
-                    OnUSBConnectionBusy.Invoke();
+                    OnUSBConnectionBusy?.Invoke();
                 }
             }
         }
         internal static bool SendButtonScan {
             set {
                 if (IsEnableNotify == true) {
-                    OnButtonScan.Invoke();
+                    OnButtonScan?.Invoke();
                 }
             }
         }

@@ -491,6 +491,7 @@ namespace BriraTia
                                     selectionForm.StartPosition = FormStartPosition.CenterParent;
                                     if (selectionForm.ShowDialog() == DialogResult.OK)
                                         selectedDataset = selectionForm.SelectedIndex;
+                                    selectionForm.Dispose();
                                 }
 
                                 if (datasetCount > 0)
@@ -532,6 +533,15 @@ namespace BriraTia
                                 // section.
                                 if (!isValid)
                                     break;
+                                // A row with any other cell that does not parse is skipped whole.
+                                foreach (int column in new int[] { absCol, reflCol, refCol, sampleCol })
+                                    if (column >= 0 && !double.TryParse(csv.GetField(column), out double cell))
+                                        isValid = false;
+                                if (!isValid)
+                                {
+                                    Console.WriteLine("Skipping row due to invalid data");
+                                    continue;
+                                }
                                 WaveLength.Add(wavelength);
                             }
                             if (absCol >= 0)

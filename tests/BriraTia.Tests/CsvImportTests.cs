@@ -46,6 +46,7 @@ public class CsvImportTests
             "***Scan Data***",
             "Wavelength (nm),Absorbance (AU),Reference Signal (unitless),Sample Signal (unitless)",
             "900,0.2,1000,630",
+            "950,n/a,1500,900",
             "1000,0.25,2000,1125",
             "Total,,,",
             "1100,0.3,2100,1050"));

@@ -256,6 +256,19 @@ public class DeviceTests
         Assert.Empty(Scan.Intensity);
         Assert.Empty(Scan.Absorbance);
         Assert.Equal(228, Scan.WaveLength.Count);
+
+        // With no handler on OnBeginScan, the scan still runs.
+        FieldInfo begin = typeof(SDK).GetField("OnBeginScan", BindingFlags.Static | BindingFlags.NonPublic);
+        object handlers = begin.GetValue(null);
+        begin.SetValue(null, null);
+        try
+        {
+            Assert.Equal(SDK.RETURN_PASS, Scan.PerformScan(SCAN_REF_TYPE.SCAN_REF_BUILT_IN));
+        }
+        finally
+        {
+            begin.SetValue(null, handlers);
+        }
     }
 
     [Fact]

@@ -10,8 +10,8 @@ using Xunit.Abstractions;
 using Xunit.Sdk;
 
 /// <summary>
-/// Subscribes every SDK event before the connection check first runs (the Send* triggers invoke
-/// the events without a null check) and waits for the stand-in device to connect.
+/// Subscribes every SDK event before the connection check first runs and waits for the stand-in
+/// device to connect.
 /// </summary>
 public class SdkFixture
 {
