@@ -11,20 +11,28 @@ using Xunit;
 public class CsvImportTests
 {
     /// <summary>
-    /// Writes the lines to a temporary CSV file and reads it as a scan file.
+    /// Writes the lines to a temporary CSV file and hands its path to read.
     /// </summary>
-    internal static bool ReadCsv(params string[] lines)
+    internal static T WithCsvFile<T>(string[] lines, Func<string, T> read)
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
         File.WriteAllLines(path, lines);
         try
         {
-            return Scan.GetScanResult(true, true, path);
+            return read(path);
         }
         finally
         {
             File.Delete(path);
         }
+    }
+
+    /// <summary>
+    /// Reads the lines as a scan file.
+    /// </summary>
+    internal static bool ReadCsv(params string[] lines)
+    {
+        return WithCsvFile(lines, path => Scan.GetScanResult(true, true, path));
     }
 
     [Fact]

@@ -38,7 +38,7 @@ public class DeviceTests
         return Scan.WaveLength.IndexOf(Scan.WaveLength.OrderBy(w => Math.Abs(w - nm)).First());
     }
 
-    private List<string> ScanEvents()
+    private List<string> RaisedWithoutBusy()
     {
         return fx.Raised.Where(e => e != "Busy").ToList();
     }
@@ -64,7 +64,7 @@ public class DeviceTests
         SDK.AutoSearch = true;
         Assert.True(fx.WaitFor("Connected:"));
         SDK.AutoSearch = false;
-        Assert.Equal(new[] { "Found", "Begin:NIR-S-T13", "Connected:5100123" }, fx.Raised.Where(e => e != "Busy"));
+        Assert.Equal(new[] { "Found", "Begin:NIR-S-T13", "Connected:5100123" }, RaisedWithoutBusy());
         Assert.True(Device.IsConnected());
         Assert.Equal("T13", Device.Get_Model_Identifier(false));
         Assert.Equal("NIR-S-T13", Device.DevInfo.ModelName);
@@ -95,7 +95,7 @@ public class DeviceTests
     {
         fx.Clear();
         Assert.Equal(SDK.RETURN_FAIL, Scan.PerformScan(SCAN_REF_TYPE.SCAN_REF_BUILT_IN));
-        Assert.Equal(new[] { "BeginScan", "ErrorStatus", "ScanCompleted" }, ScanEvents());
+        Assert.Equal(new[] { "BeginScan", "ErrorStatus", "ScanCompleted" }, RaisedWithoutBusy());
         Assert.NotEqual(0u, Device.ErrorStatus);
         Assert.NotEqual(0u, Device.ErrorCode);
     }
@@ -228,7 +228,7 @@ public class DeviceTests
         Assert.Equal(SDK.RETURN_PASS, ScanConfig.SetScanConfig(ScanConfig.GetDefaultConfig()[0]));
         fx.Clear();
         Assert.Equal(SDK.RETURN_PASS, Scan.PerformScan(SCAN_REF_TYPE.SCAN_REF_BUILT_IN));
-        Assert.Equal(new[] { "BeginScan", "ScanCompleted" }, ScanEvents());
+        Assert.Equal(new[] { "BeginScan", "ScanCompleted" }, RaisedWithoutBusy());
         Assert.Equal(0u, Device.ErrorStatus);
 
         Assert.Equal(228, Scan.ScanDataLen);

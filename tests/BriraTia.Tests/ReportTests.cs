@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using BriraTia;
 using Xunit;
 
@@ -7,16 +6,7 @@ public class ReportTests
 {
     private static Scan.ScanReportInfo Read(string[] lines, bool skipNanInfinity = false)
     {
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
-        File.WriteAllLines(path, lines);
-        try
-        {
-            return Scan.ReadTestReportData(path, skipNanInfinity);
-        }
-        finally
-        {
-            File.Delete(path);
-        }
+        return CsvImportTests.WithCsvFile(lines, path => Scan.ReadTestReportData(path, skipNanInfinity));
     }
 
     private static readonly string[] Report = {
