@@ -311,10 +311,10 @@ namespace BriraTia
             int Ret = PerformScanAPI(ref_sel);
             SDK.mut.ReleaseMutex();
             // Error status is read after every scan, failed or not. Results are fetched only on a
-            // return of exactly 0, while logging treats any value at or above RETURN_PASS as
+            // return of exactly RETURN_PASS, while logging treats any value at or above it as
             // success.
             Device.ReadErrorStatusAndCode();
-            if (Ret == 0)// Successful(=0) Ret
+            if (Ret == SDK.RETURN_PASS)
                 Scan.GetScanResult(false);
 
             SDK.SendScanCompleted = true;

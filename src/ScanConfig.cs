@@ -178,9 +178,9 @@ namespace BriraTia
       if (ret >= SDK.RETURN_PASS) { logFile.InfoFormat("Ret = {0}", ret); }
       else { logFile.ErrorFormat("Ret = {0}", ret); }
 
-      // Success here is tested as exactly 0. Only then is TargetConfig replaced; any other result
-      // leaves it untouched and is passed back.
-      if (ret == 0)
+      // Success here is tested as exactly SDK.RETURN_PASS. Only then is TargetConfig replaced; any
+      // other result leaves it untouched and is passed back.
+      if (ret == SDK.RETURN_PASS)
       {
         TargetConfig.Clear();
         for (int i = 0; i < num; i++)
