@@ -1129,8 +1129,7 @@ namespace BriraTia
             double Peak_Sel_Divisor = 0;
             int Num_Peaks = 0;
             int i;
-            List<int> TmpPeak_Indices = new List<int>();
-            Peak_Indices = TmpPeak_Indices.ToArray();
+            Peak_Indices = new int[0];
             // Outer divisors run from 1 to 30. If none of them reaches the expected count, the
             // loop ends with i at 31 and the method returns -1.
             for (i = 1; i <= 30; i++)

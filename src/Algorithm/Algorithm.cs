@@ -656,7 +656,7 @@ namespace BriraTia.Algorithm
             DBG.WriteLine("API Calling...");
             Algorithm.logFile.Info("API Calling...");
 
-            List<double[]> absorb = srcY; ;
+            List<double[]> absorb = srcY;
 
             // Each pass replaces a row by neighbour differences and shortens it by one.
             // Differences are not divided by the x spacing. With derivative 0, destY is the srcY

@@ -102,15 +102,14 @@ namespace BriraTia.Algorithm
     /// </summary>
     public static double[,] Multiply(double[,] src, double value)
     {
-      double[,] matrix = src;
       for (int i = 0; i < src.GetLength(0); i++)
       {
         for (int j = 0; j < src.GetLength(1); j++)
         {
-          matrix[i, j] *= value;
+          src[i, j] *= value;
         }
       }
-      return matrix;
+      return src;
     }
 
     /// <summary>
@@ -151,8 +150,7 @@ namespace BriraTia.Algorithm
     /// </summary>
     public static double[,] CrossProduct(double[,] matrixA, double[,] matrixB)
     {
-      double[,] tempA = Transpose(matrixA);
-      return Product(tempA, matrixB);
+      return Product(Transpose(matrixA), matrixB);
     }
 
     /// <summary>
@@ -244,14 +242,13 @@ namespace BriraTia.Algorithm
         }
       }
 
-      double[,] output = matrix;
       int[] perm;
       int toggle;
       double[][] lum = MatrixDecompose(result, out perm, out toggle);
       if (lum == null)
       {
-        errMsg = ("Unable to compute inverse.");
-        return output;
+        errMsg = "Unable to compute inverse.";
+        return matrix;
       }
 
       double[] b = new double[n];
@@ -270,10 +267,10 @@ namespace BriraTia.Algorithm
         x = HelperSolve(lum, b);
         for (int j = 0; j < n; ++j)
         {
-          output[j, i] = x[j];
+          matrix[j, i] = x[j];
         }
       }
-      return output;
+      return matrix;
     }
 
     /// <summary>
