@@ -47,7 +47,7 @@ namespace BriraTia {
                 return -2;
             }
         }
-        internal static int RETRUN_USB_BUSY {
+        internal static int RETURN_USB_BUSY {
             get {
                 return -3;
             }

@@ -930,7 +930,7 @@ namespace BriraTia.Algorithm
             }
             int index = 0;
             double[] fp;
-            int divedend;
+            int factorial;
             // The kernel is derivative+1 blocks, each of segment equal weights, with gap zeros
             // between blocks. The block signs are binomial: -1,1 / 1,-2,1 / -1,3,-3,1 /
             // 1,-4,6,-4,1. Any derivative other than 1, 2 or 3, including 0 or a negative value,
@@ -938,46 +938,46 @@ namespace BriraTia.Algorithm
             if (derivative == 1)
             {
                 fp = new double[segment_os_vector.Length * 2 + gap_os_vector.Length];
-                Getos(ref fp, ref index, -1, segment_os_vector.Length);
-                Getzw(ref fp, ref index, gap_os_vector.Length);
-                Getos(ref fp, ref index, 1, segment_os_vector.Length);
-                divedend = 1;
+                FillSegment(ref fp, ref index, -1, segment_os_vector.Length);
+                FillGap(ref fp, ref index, gap_os_vector.Length);
+                FillSegment(ref fp, ref index, 1, segment_os_vector.Length);
+                factorial = 1;
             }
             else if (derivative == 2)
             {
                 fp = new double[segment_os_vector.Length * 3 + gap_os_vector.Length * 2];
-                Getos(ref fp, ref index, 1, segment_os_vector.Length);
-                Getzw(ref fp, ref index, gap_os_vector.Length);
-                Getos(ref fp, ref index, -2, segment_os_vector.Length);
-                Getzw(ref fp, ref index, gap_os_vector.Length);
-                Getos(ref fp, ref index, 1, segment_os_vector.Length);
-                divedend = 2;
+                FillSegment(ref fp, ref index, 1, segment_os_vector.Length);
+                FillGap(ref fp, ref index, gap_os_vector.Length);
+                FillSegment(ref fp, ref index, -2, segment_os_vector.Length);
+                FillGap(ref fp, ref index, gap_os_vector.Length);
+                FillSegment(ref fp, ref index, 1, segment_os_vector.Length);
+                factorial = 2;
             }
             else if (derivative == 3)
             {
                 fp = new double[segment_os_vector.Length * 4 + gap_os_vector.Length * 3];
-                Getos(ref fp, ref index, -1, segment_os_vector.Length);
-                Getzw(ref fp, ref index, gap_os_vector.Length);
-                Getos(ref fp, ref index, 3, segment_os_vector.Length);
-                Getzw(ref fp, ref index, gap_os_vector.Length);
-                Getos(ref fp, ref index, -3, segment_os_vector.Length);
-                Getzw(ref fp, ref index, gap_os_vector.Length);
-                Getos(ref fp, ref index, 1, segment_os_vector.Length);
-                divedend = 6;
+                FillSegment(ref fp, ref index, -1, segment_os_vector.Length);
+                FillGap(ref fp, ref index, gap_os_vector.Length);
+                FillSegment(ref fp, ref index, 3, segment_os_vector.Length);
+                FillGap(ref fp, ref index, gap_os_vector.Length);
+                FillSegment(ref fp, ref index, -3, segment_os_vector.Length);
+                FillGap(ref fp, ref index, gap_os_vector.Length);
+                FillSegment(ref fp, ref index, 1, segment_os_vector.Length);
+                factorial = 6;
             }
             else
             {
                 fp = new double[segment_os_vector.Length * 5 + gap_os_vector.Length * 4];
-                Getos(ref fp, ref index, 1, segment_os_vector.Length);
-                Getzw(ref fp, ref index, gap_os_vector.Length);
-                Getos(ref fp, ref index, -4, segment_os_vector.Length);
-                Getzw(ref fp, ref index, gap_os_vector.Length);
-                Getos(ref fp, ref index, 6, segment_os_vector.Length);
-                Getzw(ref fp, ref index, gap_os_vector.Length);
-                Getos(ref fp, ref index, -4, segment_os_vector.Length);
-                Getzw(ref fp, ref index, gap_os_vector.Length);
-                Getos(ref fp, ref index, 1, segment_os_vector.Length);
-                divedend = 24;
+                FillSegment(ref fp, ref index, 1, segment_os_vector.Length);
+                FillGap(ref fp, ref index, gap_os_vector.Length);
+                FillSegment(ref fp, ref index, -4, segment_os_vector.Length);
+                FillGap(ref fp, ref index, gap_os_vector.Length);
+                FillSegment(ref fp, ref index, 6, segment_os_vector.Length);
+                FillGap(ref fp, ref index, gap_os_vector.Length);
+                FillSegment(ref fp, ref index, -4, segment_os_vector.Length);
+                FillGap(ref fp, ref index, gap_os_vector.Length);
+                FillSegment(ref fp, ref index, 1, segment_os_vector.Length);
+                factorial = 24;
             }
 
             // Kernel positions are centered on the middle tap: a length-5 kernel gives -2..2, and
@@ -994,11 +994,11 @@ namespace BriraTia.Algorithm
             }
 
             // The kernel is divided by the sum of j^derivative times its weight, over derivative
-            // factorial (divedend is 1, 2, 6 or 24). This makes the kernel return exactly 1 on
+            // factorial (1, 2, 6 or 24). This makes the kernel return exactly 1 on
             // j^derivative/derivative!, so the output is a derivative per sample step. Example:
             // derivative 1, segment 1, gap 1 gives fp = [-1, 0, 1] and sssm = 2, so f = [-0.5, 0,
             // 0.5], a central difference. 1/6 is rounded to 0.1666667 first.
-            double sssm = (double)Math.Round(1 / (decimal)divedend, 7) * Sum(jj, derivative, fp);
+            double sssm = (double)Math.Round(1 / (decimal)factorial, 7) * Sum(jj, derivative, fp);
 
 
             double[] f = new double[fp.Length];
@@ -1030,19 +1030,19 @@ namespace BriraTia.Algorithm
         }
 
         /// <summary>
-        /// Writes length copies of offset from index on and moves index past them, so consecutive
+        /// Writes length copies of weight from index on and moves index past them, so consecutive
         /// calls lay blocks end to end.
         /// </summary>
-        private static void Getos(ref double[] fp, ref int index, int offset, int length)
+        private static void FillSegment(ref double[] fp, ref int index, int weight, int length)
         {
             for (int i = 0; i < length; i++)
             {
-                fp[index] = offset;
+                fp[index] = weight;
                 index++;
             }
         }
 
-        private static void Getzw(ref double[] fp, ref int index, int length)
+        private static void FillGap(ref double[] fp, ref int index, int length)
         {
             for (int i = 0; i < length; i++)
             {
