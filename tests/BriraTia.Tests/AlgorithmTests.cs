@@ -17,7 +17,7 @@ public class AlgorithmTests
     }
 
     [Fact]
-    public void Job15_SnvOffsetMeanCentering()
+    public void SnvOffsetMeanCentering()
     {
         string err = "";
         List<double[]> dest = new List<double[]>();
@@ -45,7 +45,7 @@ public class AlgorithmTests
     }
 
     [Fact]
-    public void Job15_BaselineCorrection_KeepsThePeakAndFlattensTheRest()
+    public void BaselineCorrection_KeepsThePeakAndFlattensTheRest()
     {
         string err = "";
         List<double[]> dest = new List<double[]>();
@@ -60,7 +60,7 @@ public class AlgorithmTests
     }
 
     [Fact]
-    public void Job15_CubicSpline_BothForms()
+    public void CubicSpline_BothForms()
     {
         double[] x = { 0, 1, 2 }, y = { 0, 1, 0 }, at = { 0, 0.5, 1, 3 };
         double[] single = new double[at.Length];
@@ -74,7 +74,7 @@ public class AlgorithmTests
     }
 
     [Fact]
-    public void Job15_DerivativeAndGapSegment()
+    public void DerivativeAndGapSegment()
     {
         string err = "";
         double[] destX = null;
@@ -109,7 +109,7 @@ public class AlgorithmTests
     }
 
     [Fact]
-    public void Job15_SavitzkyGolay_SmoothsAndDifferentiates()
+    public void SavitzkyGolay_SmoothsAndDifferentiates()
     {
         double[] steps = { 1, 2, 3, 10, 5, 6, 7 };
         Assert.Equal(new[] { 4.2, 5.2, 6.2 }, Round(SavitzkyGolay(steps, 0, 0, 5), 9));

@@ -7,7 +7,7 @@ using Xunit;
 public class CalibrationTests
 {
     [Fact]
-    public void Job12_PeaksToFineTunedCoefficients()
+    public void PeaksToFineTunedCoefficients()
     {
         // Three lines of a calibration lamp, at columns 40, 100 and 160, each brighter than the last.
         int[] truePeaks = { 40, 100, 160 };

@@ -4,7 +4,7 @@ using Xunit;
 public class ConversionTests
 {
     [Fact]
-    public void Job13_ManagedConversions()
+    public void ManagedConversions()
     {
         Assert.Equal(2, Helper.ScanTypeModeToIndex("Slew"));
         Assert.Equal(-1, Helper.ScanTypeModeToIndex("slew"));

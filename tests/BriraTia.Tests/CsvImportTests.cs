@@ -36,7 +36,7 @@ public class CsvImportTests
     }
 
     [Fact]
-    public void Job09_ScanDataAndConfigBlocks()
+    public void ScanDataAndConfigBlocks()
     {
         Assert.True(ReadCsv(
             "***Scan Config Information***,,,,,,",
@@ -79,7 +79,7 @@ public class CsvImportTests
     }
 
     [Fact]
-    public void Job09_NoKnownColumn_ReadFails()
+    public void NoKnownColumn_ReadFails()
     {
         Assert.False(ReadCsv("***Scan Data***", "Lambda,Signal,Dark", "900,1,2", "901,1,2"));
     }

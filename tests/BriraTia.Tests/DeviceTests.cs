@@ -10,11 +10,11 @@ using static BriraTia.Scan;
 using static BriraTia.ScanConfig;
 
 /// <summary>
-/// The device jobs against the stand-in, in the order a caller takes them (the stand-in keeps
+/// The device's uses against the stand-in, in the order a caller takes them (the stand-in keeps
 /// its state, so the first scan test runs before any config is set).
 /// </summary>
 [Collection("SDK")]
-[TestCaseOrderer("ByNameOrderer", "BriraTia.Tests")]
+[TestCaseOrderer("InDeclarationOrderer", "BriraTia.Tests")]
 public class DeviceTests
 {
     private readonly SdkFixture fx;
@@ -44,7 +44,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job01_Connection_FindsLosesAndRefindsTheDevice()
+    public void Connection_FindsLosesAndRefindsTheDevice()
     {
         Assert.True(Device.IsConnected());
         Assert.Equal("T13", Device.Get_Model_Identifier(false));
@@ -91,7 +91,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job02_ScanBeforeAnyConfig_FailsAndRaisesErrorStatus()
+    public void ScanBeforeAnyConfig_FailsAndRaisesErrorStatus()
     {
         fx.Clear();
         Assert.Equal(SDK.RETURN_FAIL, Scan.PerformScan(SCAN_REF_TYPE.SCAN_REF_BUILT_IN));
@@ -101,7 +101,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job03_ConfigList_GoesToTheDeviceAndBack()
+    public void ConfigList_GoesToTheDeviceAndBack()
     {
         List<SlewScanConfig> defaults = ScanConfig.GetDefaultConfig();
         Assert.Equal(new[] { "Column 13", "Hadamard 13" }, defaults.Select(c => c.head.config_name));
@@ -129,7 +129,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job03_ConfigRules_ResolutionPatternsAndRefusal()
+    public void ConfigRules_ResolutionPatternsAndRefusal()
     {
         List<SlewScanConfig> defaults = ScanConfig.GetDefaultConfig();
         SlewScanConfig column = defaults[0];
@@ -150,7 +150,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job03_OtherModel_GetsItsOwnConfigs()
+    public void OtherModel_GetsItsOwnConfigs()
     {
         Device.DeviceInfo t13 = Device.DevInfo;
         Device.DeviceInfo r11 = t13;
@@ -178,7 +178,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job04_ScanSettings_TakeEffect()
+    public void ScanSettings_TakeEffect()
     {
         Assert.Equal(SDK.RETURN_PASS, ScanConfig.SetScanConfig(ScanConfig.GetDefaultConfig()[0]));
         Assert.Equal(SDK.RETURN_FAIL, Scan.SetLampDelay(300));
@@ -207,7 +207,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job05_ButtonScan_RaisesOnButtonScanWithItsResult()
+    public void ButtonScan_RaisesOnButtonScanWithItsResult()
     {
         Assert.Equal(SDK.RETURN_PASS, ScanConfig.SetScanConfig(WithPatterns(ScanConfig.GetDefaultConfig()[0], 200)));
         Scan.ClearData();
@@ -223,7 +223,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job05_Scan_GivesTheWholeResult()
+    public void Scan_GivesTheWholeResult()
     {
         Assert.Equal(SDK.RETURN_PASS, ScanConfig.SetScanConfig(ScanConfig.GetDefaultConfig()[0]));
         fx.Clear();
@@ -272,7 +272,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job06_References_NewPreviousAndSaved()
+    public void References_NewPreviousAndSaved()
     {
         SlewScanConfig cfg = WithPatterns(ScanConfig.GetDefaultConfig()[0], 200);
         Assert.Equal(SDK.RETURN_PASS, ScanConfig.SetScanConfig(cfg));
@@ -307,7 +307,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job07_BinFile_ReadsBackTheSavedScan()
+    public void BinFile_ReadsBackTheSavedScan()
     {
         Assert.Equal(SDK.RETURN_PASS, ScanConfig.SetScanConfig(ScanConfig.GetDefaultConfig()[0]));
         Assert.Equal(SDK.RETURN_PASS, Scan.PerformScan(SCAN_REF_TYPE.SCAN_REF_BUILT_IN));
@@ -337,7 +337,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job08_CsvThroughLibrary_FollowsTheContentMask()
+    public void CsvThroughLibrary_FollowsTheContentMask()
     {
         string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         Directory.CreateDirectory(dir);
@@ -372,7 +372,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job13_NativeConversions()
+    public void NativeConversions()
     {
         Assert.Equal(new[] { "Column", "Hadamard", "Slew" }, Enumerable.Range(0, 3).Select(Helper.ScanTypeIndexToMode));
         Assert.Null(Helper.ScanTypeIndexToMode(3));
@@ -392,7 +392,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void Job14_Motor_WorksOnlyWhileOpen()
+    public void Motor_WorksOnlyWhileOpen()
     {
         Assert.False(Motor.Start());
         Assert.True(Motor.Open());

@@ -32,7 +32,7 @@ public class ItemSelectionTests
     }
 
     [Fact]
-    public void Job10_PickAnItem_ClosesWithOk()
+    public void PickAnItem_ClosesWithOk()
     {
         using (ItemSelectionForm form = new ItemSelectionForm(new List<string> { "first", "second" }, "Pick one", "OK"))
         {
@@ -71,7 +71,7 @@ public class ItemSelectionTests
     }
 
     [Fact]
-    public void Job09_SideBySideDatasets_AskWhichToRead()
+    public void SideBySideDatasets_AskWhichToRead()
     {
         List<string> offered = null;
         WhenShown<ItemSelectionForm>(f =>

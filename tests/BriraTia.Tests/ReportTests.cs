@@ -36,7 +36,7 @@ public class ReportTests
         "Not data,1,2,3" };
 
     [Fact]
-    public void Job11_ReportLayout_BlocksAndData()
+    public void ReportLayout_BlocksAndData()
     {
         Scan.ScanReportInfo report = Read(Report);
         Assert.Equal("Column 13", report.ScanConfig.ConfigName);
@@ -75,7 +75,7 @@ public class ReportTests
     }
 
     [Fact]
-    public void Job11_MethodLayout_OneSectionAndAllColumns()
+    public void MethodLayout_OneSectionAndAllColumns()
     {
         Scan.ScanReportInfo report = Read(new[] {
             "Method:,Column 13",

@@ -85,12 +85,12 @@ public class SdkFixture
 public class SdkCollection : ICollectionFixture<SdkFixture> { }
 
 /// <summary>
-/// Runs a class's tests in the order of their names, for tests that share the device's state.
+/// Runs a class's tests in the order they are declared, for tests that share the device's state.
 /// </summary>
-public class ByNameOrderer : ITestCaseOrderer
+public class InDeclarationOrderer : ITestCaseOrderer
 {
     public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
     {
-        return testCases.OrderBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
+        return testCases.OrderBy(t => ((IReflectionMethodInfo)t.TestMethod.Method).MethodInfo.MetadataToken);
     }
 }
