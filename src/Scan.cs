@@ -535,7 +535,7 @@ namespace BriraTia
                                     break;
                                 // A row with any other cell that does not parse is skipped whole.
                                 foreach (int column in new int[] { absCol, reflCol, refCol, sampleCol })
-                                    if (column >= 0 && !double.TryParse(csv.GetField(column), out double cell))
+                                    if (column >= 0 && !double.TryParse(csv.GetField(column), out _))
                                         isValid = false;
                                 if (!isValid)
                                 {
